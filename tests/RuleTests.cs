@@ -102,7 +102,7 @@ public class RuleTests
     public void PolicyExitsZeroWithoutValidManifest()
     {
         Environment.ExitCode = 7;
-        Program.Main(new[] { "--policy" });
+        WindowTests.OnUi(() => Program.Main(new[] { "--policy" }));
         Assert.Equal(0, Environment.ExitCode);
     }
 }
