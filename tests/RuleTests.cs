@@ -82,6 +82,8 @@ public class RuleTests
         var found = tail.Poll();
         Assert.Equal(31, tail.Counter.Count);
         Assert.Equal(1, found);
+        File.WriteAllText(log, Line(DateTime.UtcNow));
+        Assert.Equal(1, tail.Poll());
     }
 
     [Fact]
