@@ -61,6 +61,41 @@ public class WindowTests
         Assert.Equal(1, Registry.GetValue(Pref, "AtLogin", null));
     }
 
+    static Form Find(string type) { return Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == type); }
+
+    [Fact]
+    public void OpenFileChecksTheChosenKit()
+    {
+        var kit = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".odupdate");
+        File.WriteAllText(kit, "abc.def");
+        string text = null;
+        Drive(() => Program.Main(new[] { "--check" }),
+            () =>
+            {
+                var form = Open();
+                if (form == null) return false;
+                form.BeginInvoke((Action)(() => form.Controls.OfType<Button>().Single(b => b.Text == "Открыть файл…").PerformClick()));
+                return true;
+            },
+            () =>
+            {
+                var dialog = Find("DialogForm");
+                if (dialog == null) return false;
+                dialog.Controls.OfType<ComboBox>().Single(c => c.Text == "").Text = kit;
+                dialog.Controls.OfType<Button>().Single(b => b.Text == "Open").PerformClick();
+                return true;
+            },
+            () =>
+            {
+                var box = Find("MessageBoxForm");
+                if (box == null) return false;
+                text = (string)box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(box);
+                box.Close();
+                return true;
+            });
+        Assert.StartsWith("Не удалось проверить обновление", text);
+    }
+
     [Fact]
     public void TrayMenuOpensOneOfferAndExits()
     {
