@@ -21,7 +21,7 @@ internal sealed class Update
     /// PublicRelease is initialised to true, so this selects the releases address; the other branch
     /// points under Feed.
     /// </summary>
-    internal static string ManifestUrl { get { return PublicRelease ? "https://vendor.example/releases/windows/latest.odupdate" : "https://203.0.113.10:8443/app/updates/latest.odupdate"; } }
+    internal static string ManifestUrl { get { return PublicRelease ? Releases + "windows/latest.odupdate" : Feed + "latest.odupdate"; } }
     internal bool Notice, Required;
     internal string VersionText, Digest, Note;
     internal long Size;
