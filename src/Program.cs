@@ -99,7 +99,7 @@ internal static class Program
     /// </summary>
     private static void Download(Update u, string local, string envelope)
     {
-        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DalsaVik", "Updates", Guid.NewGuid().ToString("N"));
+        var dir = Path.Combine(Folder, Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         var part = Path.Combine(dir, u.FileName);
         try
