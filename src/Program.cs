@@ -121,8 +121,7 @@ internal static class Program
                 if (Update.Read(envelope) == null) throw new InvalidDataException();
                 // msiexec is started by its full path in the system directory, and the package
                 // path is quoted so spaces survive.
-                var p = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "msiexec.exe"), "/i \"" + part + "\"") { UseShellExecute = false, WorkingDirectory = Environment.SystemDirectory };
-                Process.Start(p);
+                Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "msiexec.exe"), "/i \"" + part + "\"") { UseShellExecute = false, WorkingDirectory = Environment.SystemDirectory });
             }
         }
         catch { if (File.Exists(part)) File.Delete(part); throw; }

@@ -94,8 +94,7 @@ internal sealed class SessionTail
         // With no log yet, the first poll saves offset 0 and creation 0, so a log that appears
         // later is read from its start.
         if (!File.Exists(log)) { if (initial) { initial = false; Save(); } return 0; }
-        var info = File.GetCreationTimeUtc(log);
-        var id = info.Ticks;
+        var id = File.GetCreationTimeUtc(log).Ticks;
         int found = 0;
         using (var file = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
         {
