@@ -118,7 +118,7 @@ internal sealed class SessionTail
                 for (int i = 0; i < r; i++)
                 {
                     absolute++;
-                    if (buffer[i] == 10)
+                    if (buffer[i] == '\n')
                     {
                         var text = System.Text.Encoding.ASCII.GetString(line, 0, filled);
                         if (SessionCounter.Accepted(text) && text.Length >= 34)
